@@ -3,7 +3,7 @@ using System.Configuration;
 using System.Drawing;
 using System.Windows.Forms;
 using log4net;
-using DortatecSandboxClient;
+using static SyriDor.DortatecSandboxClient;
 using SyriDor.Framework;
 
 namespace SyriDor

@@ -332,7 +332,7 @@ namespace SyriDor
 
             try
             {
-                if (Environment.UserInteractive)
+                if (Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null && !Environment.GetCommandLineArgs()[0].EndsWith("mono-service.exe")))
                 {
                     // Override the log4net file appender at runtime, as we cannot config the log file in the "config.xml"
                     // since the path depends on which process(service or executable) is running this code.

@@ -15,7 +15,7 @@ namespace SyriDor {
 
         private static void init() {
             XmlDocument doc = new XmlDocument();
-            string assembly = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string assembly = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
            
 			try {

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using log4net;
 using Newtonsoft.Json.Linq;
 

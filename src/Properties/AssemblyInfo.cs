@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+[assembly: InternalsVisibleTo("SyriDor.Tests")]
