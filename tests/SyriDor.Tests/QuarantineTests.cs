@@ -14,7 +14,7 @@ namespace SyriDor.Tests
     public class QuarantineTests
     {
         [Fact]
-        public void QuarantinedFileIsUploadedOnce()
+        public void quarantinedFileIsUploadedOnce()
         {
             var Server = TestSandbox.Server;
             string Root = newRoot();
@@ -49,7 +49,7 @@ namespace SyriDor.Tests
         }
 
         [Fact]
-        public void OtherResourceTypeIsSkipped()
+        public void otherResourceTypeIsSkipped()
         {
             string Root = newRoot();
             writeQuarantine(Root, @"C:\Temp\x.dll", "Trojan:Win32/QuarTest", new byte[] { 1, 2, 3 }, "regkey", "file");
@@ -73,7 +73,7 @@ namespace SyriDor.Tests
         }
 
         [Fact]
-        public void AbsentQuarantineFolderGivesEmptyList()
+        public void absentQuarantineFolderGivesEmptyList()
         {
             WindowsDefenderParser Parser = new WindowsDefenderParser();
             Parser.setQuarantineCache(new HashSet<string>());
