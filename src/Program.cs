@@ -357,6 +357,14 @@ namespace SyriDor
                         {
                             NotificationIcon notificationIcon = new NotificationIcon(isService: false);
                             notificationIcon.notifyIcon.Visible = true;
+                            // Mono has no session end to close the tray: Ctrl+C (SIGINT) ends it the same way.
+                            Console.CancelKeyPress += delegate (object sender, ConsoleCancelEventArgs e)
+                            {
+                                e.Cancel = true;
+                                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                                    form.Invoke(new Action(form.Close));
+                                Application.Exit();
+                            };
                             Application.Run();
                             notificationIcon.notifyIcon.Dispose();
                         }
