@@ -281,8 +281,9 @@ namespace SyriDor
                                 {
                                     foreach (AnalysisChecker.Submission Submission in Checker.SerializedSubmissions)
                                     {
-                                        DataGridViewRow Row = new DataGridViewRow();
-                                        Row.CreateCells(dataGridView1);
+                                        // The row joins the grid before its cells are replaced: Mono inserts a
+                                        // replaced cell into a row that is not in a grid yet.
+                                        DataGridViewRow Row = dataGridView1.Rows[dataGridView1.Rows.Add()];
                                         Row.Cells[0].Value = Submission.Time.ToString();
                                         Row.Cells[1].Value = Submission.FileName;
                                         Row.Cells[2].Value = Helper.ReplaceDetectionWithLabel(Submission.OverallDetection);
@@ -306,7 +307,7 @@ namespace SyriDor
                                         {
                                             Row.Cells[3].Value = Translater.getText("None");
                                         }
-                                        Submission.RowIndex = dataGridView1.Rows.Add(Row);
+                                        Submission.RowIndex = Row.Index;
                                     }
                                     addedOldAnalysis = true;
                                 }

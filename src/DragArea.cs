@@ -41,6 +41,14 @@ namespace SyriDor
             this.transparency(pictureBox1, this.drop);
             this.transparency(pictureBox1, this.uploading);
 
+            // Mono runs Invoke on the calling thread while a control has no handle, so a hidden icon
+            // would get its handle on an upload thread and later Invokes would wait for that thread.
+            // The icons' handles are made here, on the UI thread.
+            foreach (Control Icon in new Control[] { this.loadingGif, this.drop, this.uploading })
+            {
+                IntPtr IconHandle = Icon.Handle;
+            }
+
             //text
             this.dropLabel.Text = Translater.getText("DropLabel");
             //names
