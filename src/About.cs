@@ -69,7 +69,14 @@ namespace SyriDor
 
         public static void launchUpdate()
         {
-            Process.Start(UpdateLink);
+            try
+            {
+                Process.Start(UpdateLink);
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Unable to open the update " + UpdateLink, e);
+            }
         }
 
         private void transparency(Control Background, Control Foreground)

@@ -85,7 +85,7 @@ namespace SandboxStub
                 {
                     return; // listener stopped
                 }
-                ThreadPool.QueueUserWorkItem(_ => handle(Context));
+                new Thread(() => handle(Context)) { IsBackground = true }.Start();
             }
         }
 

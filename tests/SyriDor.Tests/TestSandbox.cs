@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Threading;
 using SandboxStub;
 
 namespace SyriDor.Tests
@@ -11,6 +12,9 @@ namespace SyriDor.Tests
 
         private static readonly Lazy<SandboxServer> server = new Lazy<SandboxServer>(() =>
         {
+            // The stand-in's listener and the client's requests run on pool threads, which the test
+            // host's own threads can leave too few of on a small machine.
+            ThreadPool.SetMinThreads(16, 16);
             SandboxServer Server = new SandboxServer(new Uri(ConfigurationManager.AppSettings["DortatecSandboxURL"]).Port, APIKey, "1.0.0.0");
             Server.start();
             return Server;
