@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.Threading;
 using SandboxStub;
 
 namespace SyriDor.Tests
@@ -12,9 +11,9 @@ namespace SyriDor.Tests
 
         private static readonly Lazy<SandboxServer> server = new Lazy<SandboxServer>(() =>
         {
-            // The stand-in's listener and the client's requests run on pool threads, which the test
-            // host's own threads can leave too few of on a small machine.
-            ThreadPool.SetMinThreads(16, 16);
+            // The program makes its DortatecSandboxClient, which raises the per-host connection
+            // limit, before any request; tests that ask the update feed first must not lower it.
+            new DortatecSandboxClient();
             SandboxServer Server = new SandboxServer(new Uri(ConfigurationManager.AppSettings["DortatecSandboxURL"]).Port, APIKey, "1.0.0.0");
             Server.start();
             return Server;
