@@ -11,8 +11,6 @@ namespace SyriDor.Tests
     /// <summary>AnalysisChecker with the real client against the sandbox stand-in.</summary>
     public class AnalysisCheckerTests
     {
-        private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
-
         /// <summary>Records what the checker asks the drop bar to show.</summary>
         private class RecordingDragArea : Framework.IDragArea
         {
@@ -39,11 +37,10 @@ namespace SyriDor.Tests
 
         public AnalysisCheckerTests()
         {
-            string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
+            string Folder = TestSandbox.newFolder();
             UserSettingsStore.SettingStorePath = Folder + Path.DirectorySeparatorChar;
             FilePath = Path.Combine(Folder, "eicar.com");
-            File.WriteAllText(FilePath, Eicar);
+            File.WriteAllText(FilePath, TestSandbox.Eicar);
         }
 
         private AnalysisChecker newChecker()
@@ -68,7 +65,7 @@ namespace SyriDor.Tests
 
             AnalysisChecker.Submission Submission = Checker.Submissions[0];
             Assert.Equal(new List<string> { "uploaded eicar.com", "loading" }, DragArea.Calls);
-            Assert.Equal(Eicar.Length, Server.getSubmission(Submission.SubmissionId).Sample.Length);
+            Assert.Equal(TestSandbox.Eicar.Length, Server.getSubmission(Submission.SubmissionId).Sample.Length);
             // EncryptReports is true in the tests' App.config.
             Assert.Equal(Server.getSubmission(Submission.SubmissionId).Password, Submission.EncryptionKey);
 

@@ -11,7 +11,7 @@ namespace SyriDor.Tests
         [Fact]
         public void earlierSubmissionIsListedOnceWithItsButtons()
         {
-            UserSettingsStore.SettingStorePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N")) + System.IO.Path.DirectorySeparatorChar;
+            UserSettingsStore.SettingStorePath = TestSandbox.newFolder() + System.IO.Path.DirectorySeparatorChar;
             AnalysisChecker Checker = new AnalysisChecker();
             AnalysisChecker.Submission Earlier = new AnalysisChecker.Submission();
             Earlier.FileName = "earlier.exe";

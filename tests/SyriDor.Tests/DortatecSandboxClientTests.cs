@@ -15,7 +15,6 @@ namespace SyriDor.Tests
     /// <summary>DortatecSandboxClient against the sandbox stand-in (TestSandbox).</summary>
     public class DortatecSandboxClientTests
     {
-        private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
         private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 
         private readonly SandboxServer Server = TestSandbox.Server;
@@ -25,7 +24,7 @@ namespace SyriDor.Tests
         public void uploadedSampleIsAnalysedAndDetectedMalicious()
         {
             // EICAR followed by every byte value and a trailing "\r", so the upload must be byte exact.
-            byte[] Sample = Latin1.GetBytes(Eicar + "\r\n").Concat(Enumerable.Range(0, 256).Select(b => (byte)b)).Concat(new byte[] { 13 }).ToArray();
+            byte[] Sample = Latin1.GetBytes(TestSandbox.Eicar + "\r\n").Concat(Enumerable.Range(0, 256).Select(b => (byte)b)).Concat(new byte[] { 13 }).ToArray();
             string FileName;
             int Id = submit(Sample, null, out FileName);
 
@@ -62,7 +61,7 @@ namespace SyriDor.Tests
         public void encryptedReportIsReadWithItsKey()
         {
             string FileName;
-            int Id = submit(Latin1.GetBytes(Eicar), "s3cret key", out FileName);
+            int Id = submit(Latin1.GetBytes(TestSandbox.Eicar), "s3cret key", out FileName);
             Assert.Equal("s3cret key", Server.getSubmission(Id).Password);
             int WebId = waitUntilFinished(Id, null);
 
@@ -76,7 +75,7 @@ namespace SyriDor.Tests
         {
             // The key comes from configuration, which tests cannot change; set the client's copy.
             typeof(DortatecSandboxClient).GetField("APIKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Client, "wrong-key");
-            string FilePath = writeSample(Latin1.GetBytes(Eicar));
+            string FilePath = writeSample(Latin1.GetBytes(TestSandbox.Eicar));
             string Error;
             int Id = Client.upload(new FileDetails(FilePath, null, FilePath, null, null, null, DateTime.Now), false, null, out Error);
             File.Delete(FilePath);
@@ -107,9 +106,7 @@ namespace SyriDor.Tests
 
         private static string writeSample(byte[] Content)
         {
-            string Folder = Path.Combine(Path.GetTempPath(), "SyriDorTests");
-            Directory.CreateDirectory(Folder);
-            string FilePath = Path.Combine(Folder, Guid.NewGuid().ToString("N") + ".bin");
+            string FilePath = Path.Combine(TestSandbox.newFolder(), Guid.NewGuid().ToString("N") + ".bin");
             File.WriteAllBytes(FilePath, Content);
             return FilePath;
         }

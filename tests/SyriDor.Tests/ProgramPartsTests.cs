@@ -11,13 +11,6 @@ namespace SyriDor.Tests
     /// <summary>The smaller parts the tray program rests on: labels, settings, report zips, drops, updates.</summary>
     public class ProgramPartsTests
     {
-        private static string newFolder()
-        {
-            string Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            return Folder;
-        }
-
         [Fact]
         public void labelsComeFromTranslationXml()
         {
@@ -29,7 +22,7 @@ namespace SyriDor.Tests
         [Fact]
         public void booleanSettingIsStoredThenCleared()
         {
-            UserSettingsStore.SettingStorePath = newFolder() + Path.DirectorySeparatorChar;
+            UserSettingsStore.SettingStorePath = TestSandbox.newFolder() + Path.DirectorySeparatorChar;
             UserSettingsStore.storeBoolean("hidedragbar", true);
             Assert.True(UserSettingsStore.getBoolean("hidedragbar"));
             UserSettingsStore.storeBoolean("hidedragbar", false);
@@ -39,7 +32,7 @@ namespace SyriDor.Tests
         [Fact]
         public void reportZipOpensOnlyWithItsPassword()
         {
-            string ZipFile = Path.Combine(newFolder(), "report.zip");
+            string ZipFile = Path.Combine(TestSandbox.newFolder(), "report.zip");
             using (ZipOutputStream Zip = new ZipOutputStream(File.Create(ZipFile)))
             {
                 Zip.Password = "right";
@@ -52,13 +45,13 @@ namespace SyriDor.Tests
             Assert.Equal("report.html", Path.GetFileName(ReportFile));
             Assert.Equal("<html>report</html>", File.ReadAllText(ReportFile));
 
-            Assert.ThrowsAny<Exception>(() => Helper.ExtractZipFile(ZipFile, "wrong", newFolder()));
+            Assert.ThrowsAny<Exception>(() => Helper.ExtractZipFile(ZipFile, "wrong", TestSandbox.newFolder()));
         }
 
         [Fact]
         public void droppedFilesAreTakenAndFoldersLeft()
         {
-            string Folder = newFolder();
+            string Folder = TestSandbox.newFolder();
             string FilePath = Path.Combine(Folder, "dropped.txt");
             System.IO.File.WriteAllText(FilePath, "dropped");
             DataObject Data = new DataObject(DataFormats.FileDrop, new string[] { FilePath, Folder });

@@ -17,7 +17,7 @@ namespace SyriDor.Tests
         public void quarantinedFileIsUploadedOnce()
         {
             var Server = TestSandbox.Server;
-            string Root = newRoot();
+            string Root = TestSandbox.newFolder();
             byte[] Sample = Encoding.ASCII.GetBytes("MZ quarantined sample " + Guid.NewGuid());
             writeQuarantine(Root, @"\\?\C:\Users\test\Downloads\bad.exe", "Trojan:Win32/QuarTest", Sample, "file");
 
@@ -51,7 +51,7 @@ namespace SyriDor.Tests
         [Fact]
         public void otherResourceTypeIsSkipped()
         {
-            string Root = newRoot();
+            string Root = TestSandbox.newFolder();
             writeQuarantine(Root, @"C:\Temp\x.dll", "Trojan:Win32/QuarTest", new byte[] { 1, 2, 3 }, "regkey", "file");
 
             try
@@ -80,10 +80,6 @@ namespace SyriDor.Tests
             Assert.Empty(Parser.Run(Path.Combine(Path.GetTempPath(), "quar-" + Guid.NewGuid())));
         }
 
-        private static string newRoot()
-        {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "quar-" + Guid.NewGuid())).FullName;
-        }
 
         // The stand-in numbers submissions 1, 2, 3... in order.
         private static int lastSubmissionId()
