@@ -253,6 +253,11 @@ namespace SyriDor
                 {
                     this.Hide();
                 };
+                // Mono makes the form visible again after Load; hiding it once shown lasts there too.
+                this.Shown += delegate (Object a, EventArgs c)
+                {
+                    this.Hide();
+                };
             }
 
             public void showError(String title, String msg)
