@@ -72,8 +72,9 @@ namespace SyriDor
                 Stream.Close();
 
                 using (Stream OutputStream = File.Create(TmpFileName))
+                using (WebResponse Response = WebRequest.GetResponse())
                 {
-                    WebRequest.GetResponse().GetResponseStream().CopyTo(OutputStream);
+                    Response.GetResponseStream().CopyTo(OutputStream);
                 }
 
             }
@@ -185,7 +186,11 @@ namespace SyriDor
                 FormDataStream.Close();
                 Stream.Close();
 
-                string Answer = new StreamReader(WebRequest.GetResponse().GetResponseStream()).ReadToEnd();
+                string Answer;
+                using (WebResponse Response = WebRequest.GetResponse())
+                {
+                    Answer = new StreamReader(Response.GetResponseStream()).ReadToEnd();
+                }
 
                 Logger.Info("Submission answer " + Answer);
 
@@ -398,7 +403,11 @@ namespace SyriDor
                 Stream.Flush();
                 Stream.Close();
 
-                string Answer = new StreamReader(WebRequest.GetResponse().GetResponseStream()).ReadToEnd();
+                string Answer;
+                using (WebResponse Response = WebRequest.GetResponse())
+                {
+                    Answer = new StreamReader(Response.GetResponseStream()).ReadToEnd();
+                }
 
                 Logger.Debug("Answer " + Answer);
 
@@ -448,11 +457,10 @@ namespace SyriDor
             Error = "";
 
             string TmpFile = Path.GetTempFileName();
-            // A failed download leaves the empty temp file from GetTempFileName, so the Exists
-            // check still passes and the XML load fails into the catch below.
             downloadReport(WebId, "irxml", TmpFile, out Error);
 
-            if (!File.Exists(TmpFile))
+            // A failed download keeps its own error instead of a corrupt-report one.
+            if (!File.Exists(TmpFile) || !String.IsNullOrEmpty(Error))
             {
                 return DetectionStatus.Unknown;
             }
@@ -462,6 +470,7 @@ namespace SyriDor
                 //Decrypt the irxml
                 string tempFolder = Helper.GetTemporaryDirectory();
                 Helper.ExtractZipFile(TmpFile, EncryptionKey, tempFolder);
+                File.Delete(TmpFile);
 
                 string[] files = Directory.GetFiles(tempFolder);
                 // The encrypted report must unpack to exactly one file; zero or several give
@@ -482,9 +491,13 @@ namespace SyriDor
                 // fetched.
                 Document.XmlResolver = null;
                 Document.Load(TmpFile);
-                // The temp file is deleted right after loading; an exception before this point
-                // leaves it on disk.
+                // The temp file, and the folder an encrypted report was unpacked to, are deleted
+                // right after loading; an exception before this point leaves them on disk.
                 File.Delete(TmpFile);
+                if (!String.IsNullOrEmpty(EncryptionKey))
+                {
+                    Directory.Delete(Path.GetDirectoryName(TmpFile));
+                }
 
                 XmlElement XmlRoot = Document.DocumentElement;
 
