@@ -179,7 +179,7 @@ namespace SyriDor
         private void rowUpdater()
         {
             Logger.Info("Start new thread");
-            dataGridView1.ClearSelection();
+            dataGridView1.Invoke(new MethodInvoker(dataGridView1.ClearSelection));
             Boolean addedOldAnalysis = false;
             // A RowIndex of -1 means "no row in this grid yet". Resetting both lists makes a
             // freshly opened window add every current submission again instead of writing to rows
@@ -318,9 +318,9 @@ namespace SyriDor
                             }
                         }
                     ));
-                    Thread.Sleep(1000);
                 }
                 catch (Exception) { }
+                Thread.Sleep(1000);
             }
         }
 
