@@ -150,6 +150,7 @@ namespace SyriDor
             catch (Exception ex)
             {
                 Logger.Error("DragDrop error", ex);
+                showDropAnimation();
             }
         }
 
