@@ -16,9 +16,9 @@ namespace SyriDor
 
         private AnalysisChecker Checker;
 
-        private int X1;
-        private int Y1;
-        private Rectangle WR;
+        private int MouseDownX;
+        private int MouseDownY;
+        private Rectangle WorkingArea;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Label dropLabel;
@@ -188,11 +188,11 @@ namespace SyriDor
         /// <summary>
         /// Shows the notification
         /// </summary>
-        public void showNotificationWindowStatus(Framework.IDortatecSandboxClient Client, DortatecSandboxClient.DetectionStatus Status,string Msg,int WebId,string EnryptionKey)
+        public void showNotificationWindowStatus(Framework.IDortatecSandboxClient Client, DortatecSandboxClient.DetectionStatus Status,string Msg,int WebId,string EncryptionKey)
         {
             this.BeginInvoke(new Action(delegate
             {
-                NotificationWindowStatus Window = new NotificationWindowStatus(Client, Status, Msg, WebId, EnryptionKey);
+                NotificationWindowStatus Window = new NotificationWindowStatus(Client, Status, Msg, WebId, EncryptionKey);
                 Window.Show();
             }));
         }
@@ -250,49 +250,47 @@ namespace SyriDor
         {
             // Grab point within the pressed control, plus the working area of the form's screen at
             // press time.
-            this.X1 = e.X;
-            this.Y1 = e.Y;
-            this.WR = Screen.GetWorkingArea(this);
+            this.MouseDownX = e.X;
+            this.MouseDownY = e.Y;
+            this.WorkingArea = Screen.GetWorkingArea(this);
         }
         private void DragArea_MouseMove(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left)
             {
-                // The pressed control moves with the form, so e.X - X1 is the mouse travel.
-                // Example: X1 100, e.X 110 moves the form 10 px right.
-                int Lef = this.Left + (e.X - X1);
-                int Ri = this.Top + (e.Y - Y1);
-                int rw = this.Width;
-                int rh = this.Height;
+                // The pressed control moves with the form, so e.X - MouseDownX is the mouse travel.
+                // Example: MouseDownX 100, e.X 110 moves the form 10 px right.
+                int NewLeft = this.Left + (e.X - MouseDownX);
+                int NewTop = this.Top + (e.Y - MouseDownY);
                 
-                // Within 15 px of the top the form snaps 20 px above it. Example: WR.Top 0, Ri 10
-                // gives Top -20.
-                if ((Ri >= WR.Top - 15 & Ri <= WR.Top + 15))
+                // Within 15 px of the top the form snaps 20 px above it. Example: WorkingArea.Top 0,
+                // NewTop 10 gives Top -20.
+                if ((NewTop >= WorkingArea.Top - 15 & NewTop <= WorkingArea.Top + 15))
                 {
-                    this.Top = WR.Top - 20;
+                    this.Top = WorkingArea.Top - 20;
                 }
-                else if ((Ri + rh > WR.Bottom - 15 & Ri + rh < WR.Bottom + 15))
+                else if ((NewTop + this.Height > WorkingArea.Bottom - 15 & NewTop + this.Height < WorkingArea.Bottom + 15))
                 {
-                    // Example: WR.Bottom 1040, height 53, Ri 980 puts the bottom at 1033, inside
-                    // the band, so Top becomes 987.
-                    this.Top = WR.Bottom - rh;
+                    // Example: WorkingArea.Bottom 1040, height 53, NewTop 980 puts the bottom at 1033,
+                    // inside the band, so Top becomes 987.
+                    this.Top = WorkingArea.Bottom - this.Height;
                 }
                 else
                 {
-                    this.Top = Ri;
+                    this.Top = NewTop;
                 }
                 // Same 15 px band for left and right, with no extra offset.
-                if ((Lef >= WR.Left - 15 & Lef <= WR.Left + 15))
+                if ((NewLeft >= WorkingArea.Left - 15 & NewLeft <= WorkingArea.Left + 15))
                 {
-                    this.Left = WR.Left;
+                    this.Left = WorkingArea.Left;
                 }
-                else if ((Lef + rw > WR.Right - 15 & Lef + rw < WR.Right + 15))
+                else if ((NewLeft + this.Width > WorkingArea.Right - 15 & NewLeft + this.Width < WorkingArea.Right + 15))
                 {
-                    this.Left = WR.Right - rw;
+                    this.Left = WorkingArea.Right - this.Width;
                 }
                 else
                 {
-                    this.Left = Lef;
+                    this.Left = NewLeft;
                 }
             }
         }
