@@ -568,10 +568,10 @@ namespace SyriDor
 
                 FileStream fileInput = FileInfo.OpenRead();
                 byte[] bufferfile = new byte[1024];
-                int lidas = 0;
-                while ((lidas = fileInput.Read(bufferfile, 0, bufferfile.Length)) != 0)
+                int bytesRead = 0;
+                while ((bytesRead = fileInput.Read(bufferfile, 0, bufferfile.Length)) != 0)
                 {
-                    formDataStream.Write(bufferfile, 0, lidas);
+                    formDataStream.Write(bufferfile, 0, bytesRead);
                 }
                 fileInput.Close();
             } else if (details.Content != null)

@@ -15,12 +15,12 @@ namespace SyriDor {
 
         private static void init() {
             XmlDocument doc = new XmlDocument();
-            string assembly = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
            
 			try {
-                doc.Load(assembly + "\\translation.xml");
-                Logger.Debug("Read settings from " + assembly + " "+ConfigurationManager.AppSettings["Language"]);
+                doc.Load(assemblyFolder + "\\translation.xml");
+                Logger.Debug("Read settings from " + assemblyFolder + " "+ConfigurationManager.AppSettings["Language"]);
 				// The Language setting is upper-cased, so the file's language names must be upper
 				// case.
 				foreach(XmlNode node in doc.SelectNodes("/translation/languages/language[@name='"+ConfigurationManager.AppSettings["Language"].ToUpper()+ "']/def")) {
