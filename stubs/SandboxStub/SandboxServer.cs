@@ -205,7 +205,7 @@ namespace SandboxStub
                 Report = Encoding.UTF8.GetBytes(string.Format("<analysis><detection><malicious>{0}</malicious>"
                     + "<suspicious>{1}</suspicious><clean>{2}</clean><unknown>false</unknown></detection>"
                     + "<confidence><expertadviceneeded>{1}</expertadviceneeded></confidence></analysis>",
-                    tf(Verdict == "malicious"), tf(Verdict == "suspicious"), tf(Verdict == "clean")));
+                    xmlBoolean(Verdict == "malicious"), xmlBoolean(Verdict == "suspicious"), xmlBoolean(Verdict == "clean")));
             }
             else if (Type == "html" || Type == "lighthtml" || Type == "executive")
             {
@@ -342,7 +342,7 @@ namespace SandboxStub
             return Fields.TryGetValue(Name, out Value) && Value != "" ? Value : null;
         }
 
-        private static string tf(bool Value)
+        private static string xmlBoolean(bool Value)
         {
             return Value ? "true" : "false";
         }
